@@ -19,10 +19,10 @@ public class OpenLiveCanvasTests {
     int i=path.LastIndexOf(separator);
     return i>0&&!exists(path.Substring(0,i))?FirstMissing(path.Substring(0,i),separator,exists):path;
   }
-  static void Install(string folder,bool dll){
+  static void Install(string folder){
     Directory.CreateDirectory(folder);
     File.WriteAllText(Path.Combine(folder,"IXSALOR LiveCanvas.exe"),"not the approved executable");
-    if(dll)File.WriteAllText(Path.Combine(folder,"IXSALOR LiveCanvas.dll"),"not the approved library");
+    File.WriteAllText(Path.Combine(folder,"IXSALOR LiveCanvas.dll"),"not the approved library");
   }
 
   [Fact] public void RefusesWhenNothingIsInstalled(){
@@ -35,9 +35,9 @@ public class OpenLiveCanvasTests {
     string folders=FirstMissing(Folder,Path.DirectorySeparatorChar,Directory.Exists), keys=FirstMissing(Key,'\\',KeyExists);
     string other=Path.Combine(Path.GetTempPath(),Guid.NewGuid().ToString("N"));
     try{
-      Install(Folder,true);
+      Install(Folder);
       Refusal();
-      Install(other,true);
+      Install(other);
       Environment.SetEnvironmentVariable("LIVECANVAS_TEST_FOLDER",other);
       using(RegistryKey key=Registry.CurrentUser.CreateSubKey(Key))key.SetValue("InstallLocation","%LIVECANVAS_TEST_FOLDER%");
       Refusal();
