@@ -67,7 +67,7 @@ internal static class OpenLiveCanvas {
       } finally { Marshal.FinalReleaseComObject(shell); }
       string log=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"IXSALOR","LiveCanvasLaunchRepair");
       Directory.CreateDirectory(log);
-      File.WriteAllText(Path.Combine(log,"LAST_LAUNCH.txt"),DateTime.UtcNow.ToString("O")+"\nTarget: "+target+"\nEXE SHA256: "+ExpectedExe+"\nDLL SHA256: "+ExpectedDll+"\nOnly shortcuts repaired. Approved software unchanged.\n");
+      File.WriteAllText(Path.Combine(log,"LAST_LAUNCH.txt"),DateTime.UtcNow.ToString("O")+"\nTarget: "+target+"\nEXE SHA256: "+Hash(target)+"\nDLL SHA256: "+Hash(Path.Combine(Path.GetDirectoryName(target),"IXSALOR LiveCanvas.dll"))+"\nOnly shortcuts repaired. Approved software unchanged.\n");
       // Only exactly one argument equal to --repair-only skips the launch. The log and shortcuts
       // are written either way.
       if(args.Length==1 && args[0]=="--repair-only") return 0;
