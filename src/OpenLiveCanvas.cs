@@ -15,14 +15,14 @@ internal static class OpenLiveCanvas {
     using(var sha=SHA256.Create()){using(var fs=File.OpenRead(path))return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-","").ToLowerInvariant();}
   }
   static string FindApplication(){
-    string la=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+    string localAppData=Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
     List<string> candidates=new List<string>();
     // The registry location is added first, so it takes precedence over the default per-user
     // folder.
     using(RegistryKey key=Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{A8ABBB27-BB57-4783-9BE1-E013C8461130}_is1")){
       if(key!=null){string loc=key.GetValue("InstallLocation") as string; if(!String.IsNullOrEmpty(loc))candidates.Add(Path.Combine(Environment.ExpandEnvironmentVariables(loc),"IXSALOR LiveCanvas.exe"));}
     }
-    candidates.Add(Path.Combine(la,"Programs","IXSALOR LiveCanvas 13","IXSALOR LiveCanvas.exe"));
+    candidates.Add(Path.Combine(localAppData,"Programs","IXSALOR LiveCanvas 13","IXSALOR LiveCanvas.exe"));
     foreach(string c in candidates){
       // The DLL must sit in the same folder as the executable. Both must exist, or the candidate
       // is skipped without hashing.
@@ -34,7 +34,7 @@ internal static class OpenLiveCanvas {
       return exe;
     }
     // Reached only when no candidate passes, before any shortcut or log is written.
-    throw new InvalidOperationException("The approved installed LiveCanvas 13.3 application was not found. Nothing has been installed or changed.\n\nExpected application folder:\n"+Path.Combine(la,"Programs","IXSALOR LiveCanvas 13")+"\n\nThe Setup file in Downloads is not the installed application. Send a screenshot of the application folder or this message to IXSALOR support.");
+    throw new InvalidOperationException("The approved installed LiveCanvas 13.3 application was not found. Nothing has been installed or changed.\n\nExpected application folder:\n"+Path.Combine(localAppData,"Programs","IXSALOR LiveCanvas 13")+"\n\nThe Setup file in Downloads is not the installed application. Send a screenshot of the application folder or this message to IXSALOR support.");
   }
   /// <summary>
   /// Late-bound property set, because the shell object is used through reflection rather than a
